@@ -87,6 +87,18 @@ public static class FatSerial {
  public static int Restore(Stream raw,IEnumerable<VolumeSerial> serials,int sector){int restored=0;foreach(VolumeSerial serial in serials)if(Write(raw,serial,sector))restored++;return restored;}
 }
 
+public sealed class VolumeSerial {
+ public long Offset; public string FileSystem; public uint Value;
+}
+
+/// <summary>
+/// A request that carries one path, serialized as {"Path": ...}.
+/// </summary>
+public sealed class P<T> {
+ public T Path;
+ public P(T path){Path=path;}
+}
+
 public sealed class DiskInfo {
  public int Number,Sector; public long Size;
  public string Name,Serial,Identity,Bus,Style;
