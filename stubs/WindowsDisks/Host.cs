@@ -144,7 +144,7 @@ namespace WindowsDisks {
         case "List": return WindowsStorage.Json.Serialize(List());
         case "Dashboard": return WindowsStorage.Json.Serialize(List().Select(Used).ToArray());
         case "Layout": return WindowsStorage.Json.Serialize(Layout(PathOf(r.Number), r.Size, r.Sector, false));
-        case "Offline": Same(r.Number, r.Identity, r.Size, r.Sector); SetState(r.Number, true, r.Source || Info(r.Number).ReadOnly); return "";
+        case "Offline": SetState(r.Number, true, r.Source || Same(r.Number, r.Identity, r.Size, r.Sector).ReadOnly); return "";
         case "RestoreSource": Same(r.Number, r.Identity, r.Size, r.Sector); SetState(r.Number, r.Offline, r.ReadOnly); return "";
         case "CreateVhdx":
           using (var file = new FileStream(r.Path, FileMode.CreateNew, FileAccess.Write)) file.SetLength(r.Size);
