@@ -189,7 +189,7 @@ namespace DiskClone {
     CopyResult cr;
     using (var destinationDisk = WindowsStorage.OpenDisk(after.Disk, true)) {
      // The layout the script reported is checked again as read directly from the disk.
-     after = LayoutReader.Read(destinationDisk, after.Disk.Size, meta.Sector); CheckResult(grown, after, true);
+     var read = LayoutReader.Read(destinationDisk, after.Disk.Size, meta.Sector); read.Disk = after.Disk; after = read; CheckResult(grown, after, true);
      // Partitions moving toward the start go after the resize, lowest offset first, into space
      // freed by the earlier ones. A Move of zero is excluded.
      foreach (var part in job.Plan.Original.Parts.Where(x => x.Move > 0 && x.Move < x.Offset).OrderBy(x => x.Offset)) {
@@ -200,7 +200,7 @@ namespace DiskClone {
      if (fatSerials.Count > 0 && FatSerial.Restore(destinationDisk, fatSerials, meta.Sector) != fatSerials.Count && progress != null) progress(0, 1, "Sériové číslo některého svazku FAT se nepodařilo vrátit; svazek má nové.");
      virtualIdentity.Restore(destinationDisk, after.Disk.Size, meta.Sector);
      // Identities are restored by now, so GUIDs must match the original plan again.
-     after = LayoutReader.Read(destinationDisk, after.Disk.Size, meta.Sector); CheckResult(shrunk, after, false);
+     read = LayoutReader.Read(destinationDisk, after.Disk.Size, meta.Sector); read.Disk = after.Disk; after = read; CheckResult(shrunk, after, false);
      var finalPlan = new PartitionPlan { Original = after, Capacity = capacity };
      finalPlan.Validate();
      // The virtual disk can be larger than capacity (see virtualSize), so the GPT is fitted before
