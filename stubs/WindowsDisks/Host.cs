@@ -188,7 +188,7 @@ namespace WindowsDisks {
           for (long at = 0; at < part.Size; at += MiB) {
             int n = (int)Math.Min(MiB, part.Size - at);
             file.Position = part.Offset + at; CopyEngine.ExactRead(file, chunk, n);
-            if (chunk.Take(n).Any(b => b != 0)) { last = at + n; used += n; }
+            if (Array.FindIndex(chunk, 0, n, b => b != 0) >= 0) { last = at + n; used += n; }
           }
           part.Minimum = Math.Min(part.Size, Math.Max(MiB, (last + MiB - 1) / MiB * MiB));
           part.Used = used;
