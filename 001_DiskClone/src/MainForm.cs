@@ -263,13 +263,14 @@ namespace DiskClone {
             source.Enabled = m < 2; input.Visible = m != 1; source.Visible = m != 3;
             if (m == 3) {
                 // In conversion mode the source disk row is hidden, so the format list moves into
-                // cell (1,0) and that row's label is renamed. Other modes move the list back into
-                // the panel beside the image path.
-                if (outputFormat.Parent != fields) { outputFormat.Parent.Controls.Remove(outputFormat); fields.Controls.Add(outputFormat, 1, 0); }
+                // cell (1,0) and that row's label is renamed; the hidden source list leaves that cell,
+                // since Mono's layout keeps a cell for hidden controls. Other modes move the list back
+                // into the panel beside the image path.
+                if (outputFormat.Parent != fields) { outputFormat.Parent.Controls.Remove(outputFormat); fields.SetCellPosition(source, new TableLayoutPanelCellPosition(1, 4)); fields.Controls.Add(outputFormat, 1, 0); }
                 ((Label)fields.GetControlFromPosition(0, 0)).Text = "Výstupní formát";
                 outputFormat.SelectedIndex = imageOutputVhdx ? 1 : 0;
             } else {
-                if (outputFormat.Parent != input.Parent) { outputFormat.Parent.Controls.Remove(outputFormat); input.Parent.Controls.Add(outputFormat); }
+                if (outputFormat.Parent != input.Parent) { outputFormat.Parent.Controls.Remove(outputFormat); input.Parent.Controls.Add(outputFormat); fields.SetCellPosition(source, new TableLayoutPanelCellPosition(1, 0)); }
                 ((Label)fields.GetControlFromPosition(0, 0)).Text = "Zdrojový disk";
                 if (m == 1) outputFormat.SelectedIndex = options.OutputVhdx ? 1 : 0;
             }
