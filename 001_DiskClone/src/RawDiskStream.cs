@@ -7,6 +7,7 @@ namespace DiskClone {
   // Proud nad otevřeným fyzickým diskem (\\.\PhysicalDriveN). Čtení a zápis musí být zarovnané na
   // sektory; volající čtou a zapisují celé sektory.
   public sealed class RawDiskStream : Stream {
+    delegate bool Io(SafeFileHandle h, IntPtr buffer, int count, out int done, IntPtr overlapped);
     [DllImport("kernel32.dll", SetLastError = true)] static extern bool ReadFile(SafeFileHandle h, IntPtr buffer, int count, out int done, IntPtr overlapped);
     [DllImport("kernel32.dll", SetLastError = true)] static extern bool WriteFile(SafeFileHandle h, IntPtr buffer, int count, out int done, IntPtr overlapped);
     [DllImport("kernel32.dll", SetLastError = true)] static extern bool SetFilePointerEx(SafeFileHandle h, long distance, out long position, uint method);
@@ -53,28 +54,28 @@ namespace DiskClone {
     public override int Read(byte[] buffer, int offset, int count) {
       count = (int)Math.Min(count, Math.Max(0, size - position));
       if (count == 0) return 0;
-      long moved;
-      if (!SetFilePointerEx(handle, position, out moved, 0)) throw Fail("Nastavení pozice");
-      GCHandle pin = GCHandle.Alloc(buffer, GCHandleType.Pinned);
-      try {
-        int done;
-        if (!ReadFile(handle, pin.AddrOfPinnedObject() + offset, count, out done, IntPtr.Zero)) throw Fail("Čtení disku");
-        position += done;
-        return done;
-      } finally { pin.Free(); }
+      return Transfer(ReadFile, buffer, offset, count, "Čtení disku");
     }
 
     public override void Write(byte[] buffer, int offset, int count) {
       if (!write) throw new NotSupportedException("Disk je otevřen jen pro čtení.");
       if (position + count > size) throw new IOException("Zápis přesahuje konec disku.");
+      int done = Transfer(WriteFile, buffer, offset, count, "Zápis na disk");
+      if (done != count) throw new IOException("Zápis na disk skončil po " + done + " z " + count + " B.");
+    }
+
+    /// <summary>
+    /// One ReadFile or WriteFile call at the stream's position, through the pinned buffer.
+    /// </summary>
+    int Transfer(Io call, byte[] buffer, int offset, int count, string what) {
       long moved;
       if (!SetFilePointerEx(handle, position, out moved, 0)) throw Fail("Nastavení pozice");
       GCHandle pin = GCHandle.Alloc(buffer, GCHandleType.Pinned);
       try {
         int done;
-        if (!WriteFile(handle, pin.AddrOfPinnedObject() + offset, count, out done, IntPtr.Zero)) throw Fail("Zápis na disk");
+        if (!call(handle, pin.AddrOfPinnedObject() + offset, count, out done, IntPtr.Zero)) throw Fail(what);
         position += done;
-        if (done != count) throw new IOException("Zápis na disk skončil po " + done + " z " + count + " B.");
+        return done;
       } finally { pin.Free(); }
     }
 

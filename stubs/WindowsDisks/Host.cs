@@ -20,7 +20,7 @@ namespace WindowsDisks {
   }
 
   public sealed class Request {
-    public string Path, Identity, Scratch, CancelFile;
+    public string Path, Identity, CancelFile;
     public long Size;
     public int Number, Sector;
     public bool Source, Offline, ReadOnly, Rebuild;
@@ -268,9 +268,8 @@ namespace WindowsDisks {
     }
 
     static FileStream Open(DiskInfo d, bool write) {
-      WindowsStorage.Fresh(d);
+      DiskInfo current = WindowsStorage.Fresh(d);
       bool physical = Physical(d.Number);
-      DiskInfo current = physical ? Info(d.Number) : Info(Virtual(d.Number));
       if (write && current.ReadOnly) throw new IOException("Disk " + d.Number + " je jen pro čtení (Windows 19).");
       return new DiskStream(PathOf(d.Number), write, physical ? State(d.Number).Bad : null);
     }
