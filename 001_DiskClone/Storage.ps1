@@ -1,4 +1,4 @@
-# Storage.ps1 – disk actions of DiskClone on Windows (Windows PowerShell 5.1, Storage module;
+﻿# Storage.ps1 – disk actions of DiskClone on Windows (Windows PowerShell 5.1, Storage module;
 # virtual disks through Hyper-V's New-VHD or diskpart, attached with Mount-DiskImage).
 # DiskClone starts: powershell.exe -File Storage.ps1 -Action <name> -Request <file with JSON>.
 # The answer is JSON on stdout and nothing else; a failure writes a message for the user to stderr
@@ -133,7 +133,7 @@ function Cancelled($r) {
 function Hashes([string]$root) {
   $hashes = @{}
   Get-ChildItem -LiteralPath $root -Recurse -Force -File | Where-Object { $_.FullName -notmatch '\\(System Volume Information|\$RECYCLE\.BIN)(\\|$)' } | ForEach-Object {
-    $hashes[$_.FullName.Substring($root.Length)] = (Get-FileHash -LiteralPath $_.FullName -Algorithm SHA256).Hash
+    $hashes[$_.FullName.Substring($root.TrimEnd('\').Length)] = (Get-FileHash -LiteralPath $_.FullName -Algorithm SHA256).Hash
   }
   $hashes
 }
@@ -150,6 +150,15 @@ function CopyFiles([string]$from, [string]$to, [string]$where) {
   if ($LASTEXITCODE -ge 8) { Fail ('Kopírování souborů {0} selhalo (robocopy {1}).' -f $where, $LASTEXITCODE) }
 }
 
+# A temporary drive letter for a partition of the working copy, as its root (E:\): a folder access
+# path would need an empty folder on an NTFS volume. Removed after with Remove-PartitionAccessPath.
+function DriveRoot($number, $partitionNumber) {
+  Add-PartitionAccessPath -DiskNumber $number -PartitionNumber $partitionNumber -AssignDriveLetter
+  $letter = (Get-Partition -DiskNumber $number -PartitionNumber $partitionNumber).DriveLetter
+  if (-not [char]::IsLetter($letter)) { Fail ('Oddílu {0} nelze přidělit písmeno jednotky.' -f $partitionNumber) }
+  '{0}:\' -f $letter
+}
+
 # A FAT32/exFAT partition gets its new size by being recreated: files to Scratch with a SHA-256 of
 # each, the partition again at the same offset with the same type, file system and label, the files
 # back, and every hash checked.
@@ -159,9 +168,8 @@ function Rebuild($disk, $part, $r) {
   if (-not $volume) { Fail ('Oddíl {0} nemá čitelný svazek.' -f $part.Number) }
   $fileSystem = [string]$volume.FileSystem; $label = [string]$volume.FileSystemLabel
   $files = Join-Path $r.Scratch ('files-' + $part.Offset)
-  $mount = Join-Path $r.Scratch ('mount-' + $part.Offset)
-  New-Item -ItemType Directory -Force -Path $files, $mount | Out-Null
-  Add-PartitionAccessPath -DiskNumber $disk.Number -PartitionNumber $p.PartitionNumber -AccessPath $mount
+  New-Item -ItemType Directory -Force -Path $files | Out-Null
+  $mount = DriveRoot $disk.Number $p.PartitionNumber
   $source = Hashes $mount
   CopyFiles $mount $files ('oddílu {0} do pracovní složky' -f $part.Number)
   CheckHashes $source (Hashes $files) 'v pracovní složce'
@@ -172,10 +180,24 @@ function Rebuild($disk, $part, $r) {
   if ($gptType) { $new = New-Partition -DiskNumber $disk.Number -Offset ([long]$part.Offset) -Size ([long]$part.Desired) -GptType $gptType }
   else { $new = New-Partition -DiskNumber $disk.Number -Offset ([long]$part.Offset) -Size ([long]$part.Desired) -MbrType $(if ($fileSystem -eq 'FAT32') { 'FAT32' } else { 'IFS' }) }
   Format-Volume -Partition $new -FileSystem $fileSystem -NewFileSystemLabel $label -Confirm:$false -Force | Out-Null
-  Add-PartitionAccessPath -DiskNumber $disk.Number -PartitionNumber $new.PartitionNumber -AccessPath $mount
+  $mount = DriveRoot $disk.Number $new.PartitionNumber
   CopyFiles $files $mount ('zpět na oddíl {0}' -f $part.Number)
   CheckHashes $source (Hashes $mount) ('na přestavěném oddílu {0}' -f $part.Number)
   Remove-PartitionAccessPath -DiskNumber $disk.Number -PartitionNumber $new.PartitionNumber -AccessPath $mount
+}
+
+# In the working copy an NTFS volume can go below what Windows supports now, down to its Floor: what
+# holds its end and Windows can't move goes (page, hibernation and swap files, the volume's shadow
+# copies), then it is defragmented and Windows is asked again.
+function FreeEnd($disk, $p, $volume, $part) {
+  if ([long]$part.Desired -ge [long](Get-PartitionSupportedSize -DiskNumber $disk.Number -PartitionNumber $p.PartitionNumber).SizeMin) { return }
+  $root = DriveRoot $disk.Number $p.PartitionNumber
+  foreach ($name in 'pagefile.sys', 'hiberfil.sys', 'swapfile.sys') { Remove-Item -LiteralPath ($root + $name) -Force -ErrorAction SilentlyContinue }
+  Get-CimInstance -ClassName Win32_ShadowCopy | Where-Object { $_.VolumeName -eq $volume.Path } | Remove-CimInstance
+  Optimize-Volume -DriveLetter $root[0] -Defrag
+  Remove-PartitionAccessPath -DiskNumber $disk.Number -PartitionNumber $p.PartitionNumber -AccessPath $root
+  $minimum = [long](Get-PartitionSupportedSize -DiskNumber $disk.Number -PartitionNumber $p.PartitionNumber).SizeMin
+  if ([long]$part.Desired -lt $minimum) { Fail ('Oddíl {0} nelze ani po uvolnění konce v pracovní kopii zmenšit na {1} B; Windows dovolí nejméně {2} B.' -f $part.Number, $part.Desired, $minimum) }
 }
 
 function ResizePlan($r) {
@@ -194,6 +216,7 @@ function ResizePlan($r) {
     $p = FindPartition $disk.Number $part.Offset
     $volume = VolumeOf $p
     if (-not $volume -or [string]$volume.FileSystem -ne 'NTFS') { Fail ('Oddíl {0} není NTFS; velikost v místě mění Windows jen u NTFS.' -f $part.Number) }
+    if ($r.Rebuild) { FreeEnd $disk $p $volume $part }
     Resize-Partition -DiskNumber $disk.Number -PartitionNumber $p.PartitionNumber -Size ([long]$part.Desired)
   }
   foreach ($part in @($r.NewParts)) {
@@ -241,7 +264,7 @@ try {
     'Layout' { $answer = Layout (Checked $r) }
     'Volumes' {
       $disk = Checked $r
-      $answer = @(Get-Partition -DiskNumber $disk.Number | ForEach-Object { $_.AccessPaths } | Where-Object { $_ -like '\\?\Volume{*}\' })
+      $answer = @(Get-Partition -DiskNumber $disk.Number -ErrorAction SilentlyContinue | ForEach-Object { $_.AccessPaths } | Where-Object { $_ -like '\\?\Volume{*}\' })
     }
     'Offline' {
       $disk = Checked $r
@@ -250,18 +273,18 @@ try {
     }
     'RestoreSource' {
       $disk = Checked $r
-      if (-not $r.Offline) { Set-Disk -Number $disk.Number -IsOffline $false }
       Set-Disk -Number $disk.Number -IsReadOnly ([bool]$r.ReadOnly)
-      if ($r.Offline) { Set-Disk -Number $disk.Number -IsOffline $true }
+      Set-Disk -Number $disk.Number -IsOffline ([bool]$r.Offline)
     }
     'CreateVhdx' {
       $path = [string]$r.Path; $size = [long]$r.Size
       if (Test-Path -LiteralPath $path) { Fail ('Soubor už existuje: {0}' -f $path) }
       if (Get-Command New-VHD -ErrorAction SilentlyContinue) { New-VHD -Path $path -SizeBytes $size -Dynamic -LogicalSectorSizeBytes 512 | Out-Null }
       else {
-        if ($size % $MiB -ne 0) { Fail 'Bez modulu Hyper-V lze vytvořit jen VHDX o velikosti v celých MiB.' }
+        # Diskpart takes whole MiB, so the virtual disk is rounded up (its callers allow for a larger
+        # one), and reads its script in UTF-16, so a path with Czech letters stays whole.
         $script = [IO.Path]::GetTempFileName()
-        [IO.File]::WriteAllText($script, ('create vdisk file="{0}" maximum={1} type=expandable' -f $path, ($size / $MiB)))
+        [IO.File]::WriteAllText($script, ('create vdisk file="{0}" maximum={1} type=expandable' -f $path, ((RoundUp $size) / $MiB)), [Text.Encoding]::Unicode)
         & diskpart.exe /s $script | Out-Null
         $code = $LASTEXITCODE
         Remove-Item -LiteralPath $script -Force
