@@ -173,7 +173,8 @@ namespace WindowsDisks {
 
     /// <summary>
     /// The partitions as LayoutReader reads them, with what Windows adds: Maximum reaches the next
-    /// partition or the end of the usable area, Minimum is the end of the last MiB holding data,
+    /// partition or the end of the usable area, Minimum is the end of the last MiB holding data
+    /// (an NTFS volume's backup boot sector in the last sector is left out: Windows moves it),
     /// Used counts the MiBs holding data, and Floor is Used.
     /// </summary>
     static PartitionLayout Layout(string path, long size, int sector, bool tableOnly) {
@@ -184,9 +185,9 @@ namespace WindowsDisks {
         byte[] chunk = new byte[MiB];
         foreach (PartitionItem part in layout.Parts) {
           part.Maximum = layout.Parts.Where(p => p.Offset > part.Offset).Select(p => p.Offset).DefaultIfEmpty(dataEnd).Min() - part.Offset;
-          long last = 0, used = 0;
-          for (long at = 0; at < part.Size; at += MiB) {
-            int n = (int)Math.Min(MiB, part.Size - at);
+          long last = 0, used = 0, end = part.Size - (part.FileSystem == "NTFS" ? sector : 0);
+          for (long at = 0; at < end; at += MiB) {
+            int n = (int)Math.Min(MiB, end - at);
             file.Position = part.Offset + at; CopyEngine.ExactRead(file, chunk, n);
             if (Array.FindIndex(chunk, 0, n, b => b != 0) >= 0) { last = at + n; used += n; }
           }
@@ -211,7 +212,9 @@ namespace WindowsDisks {
           Cancelled(r);
           PartitionItem current = now.Parts.SingleOrDefault(p => p.Offset == part.Offset);
           if (current == null) throw new IOException("Oddíl na pozici " + part.Offset + " neexistuje.");
-          if (part.Desired < current.Minimum || part.Desired > current.Maximum) throw new IOException("Windows nepodporuje velikost oddílu " + part.Number + ": povoleno " + current.Minimum + " až " + current.Maximum + " B.");
+          // In the working copy Windows frees the end of an NTFS volume down to its Floor.
+          long lowest = r.Rebuild && current.FileSystem == "NTFS" ? current.Floor : current.Minimum;
+          if (part.Desired < lowest || part.Desired > current.Maximum) throw new IOException("Windows nepodporuje velikost oddílu " + part.Number + ": povoleno " + lowest + " až " + current.Maximum + " B.");
           bool rebuild = r.Rebuild && current.Rebuild;
           table.Resize(part.Offset, part.Desired, rebuild);
           if (rebuild) Format(file, part.Offset, current.FileSystem, disk.Sector);
