@@ -85,7 +85,7 @@ public sealed class PartitionPlan
             // and a 500 MiB part, the target is (500.3 MiB rounded down) = 500 MiB.
             long target=(before-part.Size)/1048576L*1048576L;
             if(target<1048576L)break;
-            bool movesInside=checked(part.Offset+part.Size)>DataEnd;
+            bool movesInside=checked(part.Offset+part.Size)>before;
             // A part that already fits is only moved if that gains at least 1 MiB.
             bool movesDown=target-part.Offset>=1048576L;
             if(movesInside||movesDown)part.Move=target;
@@ -133,8 +133,8 @@ public sealed class PartitionPlan
             if(Original.Style!="GPT"||!part.Movable||part.Desired!=part.Size||part.Move%1048576L!=0L)
                 throw new IOException("Oddíl "+part.Number+" nelze přesunout. Přesouvat lze jen oddíl Recovery na disku GPT, a to beze změny velikosti.");
             // A part moving down is rejected while any other part, new or grown, reaches into its
-            // old range.
-            if(part.Move<part.Offset&&Original.Parts.Concat(NewParts).Any(o=>o!=part&&o.Start<part.Offset+part.Size&&o.Start+o.Desired>part.Offset))
+            // old range. Parts that move down too are left out: they move lowest offset first.
+            if(part.Move<part.Offset&&Original.Parts.Concat(NewParts).Any(o=>o!=part&&!(o.Move>0L&&o.Move<o.Offset)&&o.Start<part.Offset+part.Size&&o.Start+o.Desired>part.Offset))
                 throw new IOException("Tato kombinace přesunu a změny velikosti není podporována. Zrušte nový oddíl nebo zvětšení v místě přesouvaného oddílu.");
         }
         foreach(var part in NewParts)

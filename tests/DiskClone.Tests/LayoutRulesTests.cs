@@ -91,6 +91,11 @@ namespace DiskClone.Tests {
       smaller.Original.Parts[0].Minimum = 550 * MiB; smaller.Original.Parts[0].Desired = 700 * MiB;
       Assert.Throws<IOException>(() => smaller.Fit());
       Assert.Equal(700 * MiB, smaller.Original.Parts[0].Desired);
+
+      PartitionPlan two = Plan(1024 * MiB, Ntfs(MiB, 700 * MiB), new PartitionItem { Number = 2, Offset = 800 * MiB, Size = 100 * MiB, Movable = true, Minimum = 100 * MiB }, new PartitionItem { Number = 3, Offset = 900 * MiB, Size = 100 * MiB, Movable = true, Minimum = 100 * MiB });
+      two.Capacity = 950 * MiB;
+      two.Fit();
+      Assert.Equal(new[] { 0, 749 * MiB, 849 * MiB }, two.Original.Parts.Select(p => p.Move));
     }
 
     [Fact]
