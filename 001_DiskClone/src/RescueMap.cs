@@ -589,7 +589,13 @@ namespace DiskClone
             if (!disconnected && failures >= settings.ProbeAfter && (failures - settings.ProbeAfter) % settings.ProbeEvery == 0)
             {
                 // Sonda na posledním zdravém místě, jinak dotaz na přítomnost disku.
-                if (goodStart >= 0) disconnected = !Read(goodStart, goodCount);
+                if (goodStart >= 0)
+                {
+                    // A probe that stalls counts as a disconnect, so the checkpoint below also
+                    // undoes its Hang mark over already rescued bytes.
+                    try { disconnected = !Read(goodStart, goodCount); }
+                    catch (RescueStalledException) { disconnected = true; }
+                }
                 else if (Present != null) disconnected = !Present();
             }
             if (!disconnected) return;

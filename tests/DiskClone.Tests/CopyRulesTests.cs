@@ -11,10 +11,12 @@ namespace DiskClone.Tests {
   sealed class FailingStream : MemoryStream {
     public long[][] Bad = new long[0][];
     public long DeadFrom = long.MaxValue;
+    public int StallMs;
     bool dead;
     public FailingStream(byte[] data) : base(data) { }
     public override int Read(byte[] buffer, int offset, int count) {
       long at = Position;
+      if (dead && at + count <= DeadFrom) Thread.Sleep(StallMs);
       if (dead || at + count > DeadFrom) { dead = DeadFrom != long.MaxValue; throw new IOException("read error"); }
       if (Bad.Any(r => at < r[0] + r[1] && r[0] < at + count)) throw new IOException("read error");
       return base.Read(buffer, offset, count);

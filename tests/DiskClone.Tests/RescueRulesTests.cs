@@ -96,13 +96,15 @@ namespace DiskClone.Tests {
       Assert.Equal(data, image.ToArray());
     }
 
-    [Fact]
-    public void DisconnectRestoresTheCheckpointAndStops() {
-      var source = new FailingStream(new byte[16 * MiB]) { DeadFrom = 2 * MiB };
+    [Theory]
+    [InlineData(0)]
+    [InlineData(1000)]
+    public void DisconnectRestoresTheCheckpointAndStops(int probeStallMs) {
+      var source = new FailingStream(new byte[16 * MiB]) { DeadFrom = 2 * MiB, StallMs = probeStallMs };
       var map = new RescueMap(16 * MiB, 512);
       string path = Path.Combine(folder, "dead.map");
       using (var marker = new RescueMarker(path + ".pos")) {
-        var run = new RescueRun(source, null, map, path, marker, new RescueSettings { TimeoutMs = 0 }, CancellationToken.None, null) { Present = () => false };
+        var run = new RescueRun(source, null, map, path, marker, new RescueSettings { TimeoutMs = probeStallMs / 10, GraceMs = probeStallMs / 10 }, CancellationToken.None, null) { Present = () => false };
         Assert.Throws<RescueStalledException>(() => run.Execute());
       }
       RescueMap saved = RescueMap.Load(path);
