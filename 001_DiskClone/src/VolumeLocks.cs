@@ -11,12 +11,15 @@ namespace DiskClone {
     readonly List<SafeFileHandle> handles = new List<SafeFileHandle>();
     public void Add(SafeFileHandle handle) { handles.Add(handle); }
     /// <summary>
-    /// Each handle is closed even when unlocking it throws.
+    /// Each handle is unlocked and closed even when unlocking another throws; the first failure
+    /// is thrown after the pass.
     /// </summary>
     public void Dispose() {
-      foreach (var handle in handles) { try { WindowsStorage.Unlock(handle); } finally { handle.Dispose(); } }
+      Exception failure = null;
+      foreach (var handle in handles) { try { WindowsStorage.Unlock(handle); } catch (Exception ex) { if (failure == null) failure = ex; } finally { handle.Dispose(); } }
       // After a full pass, a second Dispose does nothing.
       handles.Clear();
+      if (failure != null) throw failure;
     }
   }
 }

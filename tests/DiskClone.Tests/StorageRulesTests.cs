@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -30,6 +31,13 @@ namespace DiskClone.Tests {
         Assert.False(disks.Disk(3).Offline);
         Assert.Throws<IOException>(() => DiskSession.Prepare(disks.Disk(3), true));
       }
+      FileStream[] files = { File.OpenRead(disks.Image(1)), File.OpenRead(disks.Image(2)) };
+      var handles = files.Select(file => file.SafeFileHandle).ToArray();
+      var locks = new VolumeLocks();
+      foreach (var handle in handles) locks.Add(handle);
+      try { locks.Dispose(); } catch (Exception) { }
+      Assert.All(handles, handle => Assert.True(handle.IsClosed));
+      GC.KeepAlive(files);
     }
 
     [Fact]
