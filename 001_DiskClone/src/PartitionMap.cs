@@ -45,7 +45,7 @@ public sealed class PartitionMap : Control {
   /// The minimum is rounded up and the maximum down to whole MiB; 1,500,000 bytes becomes
   /// 2,097,152. The control only requests a size; the owner updates Plan.
   /// </summary>
-  protected override void OnMouseMove(MouseEventArgs e) { base.OnMouseMove(e); if (!dragging) { Cursor = GripAt(e.X) >= 0 ? Cursors.SizeWE : Cursors.Hand; return; } if (Plan == null || Selected < 0) return; var p = Plan.Original.Parts[Selected]; long cur = (long)((e.X - dragOffset - 12) * (double)Capacity / Math.Max(1, Width - 24)); long min = (p.Minimum + 1048575) / 1048576 * 1048576, max = Plan.MaxSize(p) / 1048576 * 1048576; if (max < min) { Notice(ResizeRules.Explain(Plan, Selected)); return; } long desired = Math.Max(min, Math.Min(max, (cur - p.Offset) / 1048576 * 1048576)); if (ResizeRequested != null) ResizeRequested(Selected, desired); }
+  protected override void OnMouseMove(MouseEventArgs e) { base.OnMouseMove(e); if (!dragging) { Cursor = GripAt(e.X) >= 0 ? Cursors.SizeWE : Cursors.Hand; return; } if (Plan == null || Selected < 0) return; var p = Plan.Original.Parts[Selected]; long cur = (long)((e.X - dragOffset - 12) * (double)Capacity / Math.Max(1, Width - 24)); long min = (p.Minimum + 1048575) / 1048576 * 1048576, max = Plan.MaxSize(p) / 1048576 * 1048576; if (max < min) { Notice(ResizeRules.Explain(Plan, Selected)); return; } long desired = Math.Max(min, Math.Min(max, (cur - At(p)) / 1048576 * 1048576)); if (ResizeRequested != null) ResizeRequested(Selected, desired); }
   protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); dragging = false; Capture = false; }
   /// <summary>
   /// Losing capture, for example by switching windows, also ends the drag.
