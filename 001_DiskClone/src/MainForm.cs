@@ -310,7 +310,7 @@ namespace DiskClone {
                 // This count includes system disks.
                 status.Text = "Nalezeno fyzických disků: " + disks.Length;
                 homeStatus.Text = status.Text;
-                driveCards.Controls.Clear();
+                while (driveCards.Controls.Count > 0) driveCards.Controls[0].Dispose();
                 foreach (DiskInfo item in disks) {
                     var card = new DiskCard(item);
                     // Clicking a card selects its disk as the source and opens backup mode. For a
