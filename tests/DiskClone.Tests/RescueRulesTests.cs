@@ -98,7 +98,7 @@ namespace DiskClone.Tests {
 
     [Theory]
     [InlineData(0)]
-    [InlineData(1000)]
+    [InlineData(5000)]
     public void DisconnectRestoresTheCheckpointAndStops(int probeStallMs) {
       var source = new FailingStream(new byte[16 * MiB]) { DeadFrom = 2 * MiB, StallMs = probeStallMs };
       var map = new RescueMap(16 * MiB, 512);
