@@ -1,11 +1,7 @@
 using System;
 using System.IO;
-using System.Security;
 using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Threading;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace DiskClone
 {

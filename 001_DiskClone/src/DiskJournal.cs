@@ -1,20 +1,6 @@
-using DiskClone;
-using System.Diagnostics.CodeAnalysis;
-using System.Diagnostics.SymbolStore;
-using System.Reflection.Emit;
 using System.IO;
-using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Collections.Generic;
-using System.Windows.Forms;
-using System.Drawing.Drawing2D;
-using Microsoft.Win32.SafeHandles;
-using Microsoft.Win32;
-using System.Linq;
-using System.Runtime.Versioning;
 using System;
-using System.Web.Script.Serialization;
-using System.Runtime.ExceptionServices;
 
 namespace DiskClone {
   // Průběžné ukládání zdrojových disků stažených offline pro klon. Pokud program

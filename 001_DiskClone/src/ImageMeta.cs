@@ -1,14 +1,3 @@
-using System;
-using System.Diagnostics.CodeAnalysis;
-using System.Diagnostics.SymbolStore;
-using System.IO.Compression;
-using System.Reflection.Emit;
-using System.Security.Cryptography;
-using System.Runtime.Versioning;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.Runtime.InteropServices.ComTypes;
-
 namespace DiskClone {
   /// <summary>
   /// Version starts at 1. The other fields stay zero, false or null until they are set.

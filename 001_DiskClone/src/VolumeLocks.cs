@@ -1,10 +1,6 @@
-using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 
 namespace DiskClone {
   sealed class VolumeLocks : IDisposable {

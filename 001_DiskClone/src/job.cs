@@ -1,10 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-using System.Diagnostics.SymbolStore;
-using System.IO.Compression;
-using System.Reflection.Emit;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-
 namespace DiskClone {
   public sealed class Job {
     public int Mode;
