@@ -91,9 +91,9 @@ public sealed class VolumeSerial {
 /// <summary>
 /// A request that carries one path, serialized as {"Path": ...}.
 /// </summary>
-public sealed class P<T> {
+public sealed class PathRequest<T> {
  public T Path;
- public P(T path){Path=path;}
+ public PathRequest(T path){Path=path;}
 }
 
 public sealed class DiskInfo {

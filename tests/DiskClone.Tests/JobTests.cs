@@ -94,12 +94,12 @@ namespace DiskClone.Tests {
     public void MountAndDismountAttachAVirtualDiskReadOnly() {
       string vhdx = disks.File("mounted.vhdx");
       File.WriteAllBytes(vhdx, new byte[MiB]);
-      WindowsStorage.Ps("Mount", new P<string>(vhdx));
+      WindowsStorage.Ps("Mount", new PathRequest<string>(vhdx));
       DiskInfo mounted = WindowsStorage.List().Single();
       Assert.True(mounted.ReadOnly);
       Assert.Throws<IOException>(() => WindowsStorage.OpenDisk(mounted, true));
-      WindowsStorage.Ps("Dismount", new P<string>(vhdx));
-      WindowsStorage.Ps("Dismount", new P<string>(vhdx));
+      WindowsStorage.Ps("Dismount", new PathRequest<string>(vhdx));
+      WindowsStorage.Ps("Dismount", new PathRequest<string>(vhdx));
       Assert.Empty(WindowsStorage.List());
     }
   }
