@@ -55,9 +55,9 @@ namespace DiskClone
             // Example: 1073741825 becomes 1073741824. The current size is kept exactly even if it
             // is not MiB-aligned.
             long adjusted = wanted==p.Size?p.Size:(wanted/(1024L*1024L))*(1024L*1024L);
-            if (adjusted < p.Minimum) throw new IOException("Požadovaná velikost je menší než minimum souborového systému: " + (p.Minimum/1073741824.0).ToString("0.###")+" GiB. "+(p.Used>0?"Obsazeno je "+GiB(p.Used)+". ":"")+p.Reason);
+            if (adjusted < p.Minimum) throw new IOException("Požadovaná velikost je menší než minimum souborového systému: " + GiB(p.Minimum)+". "+(p.Used>0?"Obsazeno je "+GiB(p.Used)+". ":"")+p.Reason);
             long available = plan.MaxSize(p);
-            if (adjusted > available) throw new IOException("Maximum je " + (available/1073741824.0).ToString("0.###")+" GiB. Oddíl lze zvětšit pouze do bezprostředně sousedního volného místa.");
+            if (adjusted > available) throw new IOException("Maximum je " + GiB(available)+". Oddíl lze zvětšit pouze do bezprostředně sousedního volného místa.");
             // Checked last: a request under 1 MiB rounds to 0 and gets through the minimum check
             // when the minimum is 0.
             if (adjusted <= 0) throw new IOException("Velikost musí být větší než nula.");
