@@ -69,7 +69,7 @@ namespace DiskClone {
    try { lease = DiskSession.Prepare(disk, false); }
    catch { try { var cur = WindowsStorage.Fresh(disk); if (cur.Offline == disk.Offline && cur.ReadOnly == disk.ReadOnly) DiskJournal.Forget(disk); } catch {} throw; }
    string message; bool writing = false;
-   using (var source = lease) try {
+   using (lease) try {
     // The source is backed up and verified before anything on the disk is changed.
     Operations.Run(new Job { Mode = 1, Source = disk, Output = image, Verify = true, SourceLease = lease }, cancel, progress);
     cancel.ThrowIfCancellationRequested();
@@ -155,10 +155,10 @@ namespace DiskClone {
     Operations.Run(new Job { Mode = source == null ? 3 : 4, Source = source, Input = job.Image, Output = vhdx, Verify = true, BufferMiB = job.BufferMiB, Sector = meta.Sector, VirtualSize = virtualSize }, cancel, progress);
     mounted = true;
     cancel.ThrowIfCancellationRequested();
-    var data = WindowsStorage.Json.Deserialize<DiskInfo>(WindowsStorage.Ps("WorkspaceAttach", new { Path = vhdx }));
+    var workspace = WindowsStorage.Json.Deserialize<DiskInfo>(WindowsStorage.Ps("WorkspaceAttach", new { Path = vhdx }));
     WorkspaceIdentity virtualIdentity; List<VolumeSerial> fatSerials;
-    using (var sourceDisk = WindowsStorage.OpenDisk(data, true)) {
-     virtualIdentity = WorkspaceIdentity.Isolate(sourceDisk, data.Size, meta.Sector);
+    using (var sourceDisk = WindowsStorage.OpenDisk(workspace, true)) {
+     virtualIdentity = WorkspaceIdentity.Isolate(sourceDisk, workspace.Size, meta.Sector);
      virtualIdentity.PreserveOriginal(job.Plan.Original);
      // FAT serials are captured before the resize, which gives FAT volumes new serials, and are
      // written back at the end.
@@ -167,7 +167,7 @@ namespace DiskClone {
      // past the partitions still waiting to move.
      foreach (var part in job.Plan.Original.Parts.Where(x => x.Move > x.Offset).OrderByDescending(x => x.Offset)) {
       if (progress != null) progress(0, 1, "Přesouvám oddíl " + part.Number + " (" + part.Name + ") ke konci cíle");
-      PartitionMover.Move(sourceDisk, data.Size, meta.Sector, part.Offset, part.Move, part.Size, cancel, progress);
+      PartitionMover.Move(sourceDisk, workspace.Size, meta.Sector, part.Offset, part.Move, part.Size, cancel, progress);
       virtualIdentity.Rekey(part.Offset, part.Move);
      }
      CopyEngine.Commit(sourceDisk);
@@ -184,7 +184,7 @@ namespace DiskClone {
     if (messageNote.Length > 0) ActivityLog.Write(after.Note);
     cancel.ThrowIfCancellationRequested();
     WindowsStorage.Offline(after.Disk, false);
-    CopyResult cr;
+    CopyResult copied;
     using (var destinationDisk = WindowsStorage.OpenDisk(after.Disk, true)) {
      // The layout the script reported is checked again as read directly from the disk.
      var read = LayoutReader.Read(destinationDisk, after.Disk.Size, meta.Sector); read.Disk = after.Disk; after = read; CheckResult(grown, after, true);
@@ -211,16 +211,16 @@ namespace DiskClone {
      if (File.Exists(destination + ".partial")) File.Delete(destination + ".partial");
      using (var writable = new FileStream(destination + ".partial", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 4 * 1024 * 1024, FileOptions.WriteThrough)) {
       Sparse.Enable(writable);
-      cr = CopyEngine.Copy(destinationDisk, writable, capacity, meta.Sector, false, cancel, progress, job.BufferMiB, new CopyOptions { SkipZeros = true, FileTarget = true });
+      copied = CopyEngine.Copy(destinationDisk, writable, capacity, meta.Sector, false, cancel, progress, job.BufferMiB, new CopyOptions { SkipZeros = true, FileTarget = true });
      }
-     CopyEngine.VerifyFile(destination + ".partial", capacity, cr.Hash, cancel, progress, job.BufferMiB);
+     CopyEngine.VerifyFile(destination + ".partial", capacity, copied.Hash, cancel, progress, job.BufferMiB);
     }
     WindowsStorage.Ps("Dismount", new { Path = vhdx }); mounted = false;
     File.Move(destination + ".partial", destination);
-    var dm = new ImageMeta { Size = capacity, Sector = meta.Sector, Complete = true, Verified = true, Hash = cr.Hash, Format = "IMG", Source = "Upravená kopie: " + (source == null ? Path.GetFileName(job.Image) : source.ToString()), CreatedUtc = DateTime.UtcNow.ToString("o") };
-    File.WriteAllText(destination + ".diskclone.json", WindowsStorage.Json.Serialize(dm));
+    var created = new ImageMeta { Size = capacity, Sector = meta.Sector, Complete = true, Verified = true, Hash = copied.Hash, Format = "IMG", Source = "Upravená kopie: " + (source == null ? Path.GetFileName(job.Image) : source.ToString()), CreatedUtc = DateTime.UtcNow.ToString("o") };
+    File.WriteAllText(destination + ".diskclone.json", WindowsStorage.Json.Serialize(created));
     // The saved file is read back and checked against the final plan.
-    var after2 = LayoutReader.Image(destination, meta.Sector); CheckResult(shrunk, after2, false);
+    var saved = LayoutReader.Image(destination, meta.Sector); CheckResult(shrunk, saved, false);
     cancel.ThrowIfCancellationRequested();
     string message;
     if (direct) message = "Uloženo: " + job.Output;
