@@ -296,10 +296,9 @@ namespace DiskClone {
             try {
                 // Selections are restored by disk Number after the lists are rebuilt. A disk that
                 // is gone, or is now marked System, leaves its box empty.
-                DiskInfo[] old = new DiskInfo[] { source.SelectedItem is DiskInfo ? (DiskInfo)source.SelectedItem : null, target.SelectedItem is DiskInfo ? (DiskInfo)target.SelectedItem : null };
+                DiskInfo[] old = new DiskInfo[] { source.SelectedItem as DiskInfo, target.SelectedItem as DiskInfo };
                 int sn = old[0] == null ? -1 : old[0].Number, tn = old[1] == null ? -1 : old[1].Number;
-                DiskInfo[] all = await Task.Run(() => WindowsStorage.Dashboard());
-                DiskInfo[] disks = all;
+                DiskInfo[] disks = await Task.Run(() => WindowsStorage.Dashboard());
                 source.Items.Clear(); target.Items.Clear();
                 // System disks never enter the source or target lists. They appear only as
                 // overview cards.
