@@ -29,7 +29,7 @@ namespace DiskClone {
         Options options = Options.Load();
         readonly System.Windows.Forms.Timer deviceTimer = new System.Windows.Forms.Timer();
         DateTime lastProgress = DateTime.MinValue;
-        readonly System.Diagnostics.Stopwatch stageWatch = new System.Diagnostics.Stopwatch();
+        readonly Stopwatch stageWatch = new Stopwatch();
         string speedStage = "";
         long stageStartBytes;
         public MainForm() {

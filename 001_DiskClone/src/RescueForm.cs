@@ -50,8 +50,8 @@ namespace DiskClone
             timeout = new NumericUpDown { Minimum = 5, Maximum = 600, Value = 30, Width = 80 };
             view = new RescueMapView { Dock = DockStyle.Fill };
             progress = new ProgressBar { Dock = DockStyle.Fill, Maximum = 100 };
-            status = new Label { Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, AutoEllipsis = true };
-            summary = new Label { Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, AutoEllipsis = true };
+            status = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
+            summary = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
             log = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, BackColor = Color.White };
             start = new UiButton { Primary = true, Glyph = "play" };
             stop = new UiButton { Glyph = "stop", Text = "Zastavit" };
@@ -63,7 +63,7 @@ namespace DiskClone
             int[] rows = { 46, 74, 122, 30, 0, 26, 30, 110, 56 };
             for (int i = 0; i < rows.Length; i++) layout.RowStyles.Add(rows[i] == 0 ? new RowStyle(SizeType.Percent, 100F) : new RowStyle(SizeType.Absolute, rows[i]));
             Controls.Add(layout);
-            layout.Controls.Add(new Label { Text = scan ? "Mapa disku" : "Záchrana poškozeného disku", Font = Theme.Font(17, true), ForeColor = Theme.Ink, Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Margin = Padding.Empty }, 0, 0);
+            layout.Controls.Add(new Label { Text = scan ? "Mapa disku" : "Záchrana poškozeného disku", Font = Theme.Font(17, true), ForeColor = Theme.Ink, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Margin = Padding.Empty }, 0, 0);
             layout.Controls.Add(new Label { Dock = DockStyle.Fill, ForeColor = scan ? Theme.Bad : Theme.Ink, Margin = new Padding(2, 0, 0, 6), Text = scan ? "POZOR: analýza jen čte a nic neukládá. Poškozený disk může dalším čtením utrpět a data mohou být ztracena.\nNa důležitá data použijte záchrannou kopii – mapu vytvoří také a data přitom ukládá." : "Čitelná místa se ukládají do obrazu IMG, vadná se přeskakují a zkoušejí až nakonec po malých kusech.\nStav se průběžně ukládá: po zastavení, pádu nebo odpojení disku spusťte stejnou úlohu se stejným souborem a bude pokračovat." }, 0, 1);
             var panel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 3, BackColor = Theme.Surface, Padding = new Padding(14, 10, 14, 8), Margin = new Padding(0, 0, 0, 8) };
             panel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 190));
@@ -120,7 +120,7 @@ namespace DiskClone
             FormClosing += delegate(object sender, FormClosingEventArgs e) { if (busy) { e.Cancel = true; MessageBox.Show(this, "Nejprve operaci zastavte tlačítkem Zastavit. Stav se uloží a lze pokračovat později.", "DiskClone"); } };
         }
 
-        static Label Caption(string text) { return new Label { Text = text, Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, ForeColor = Theme.Ink, Margin = Padding.Empty }; }
+        static Label Caption(string text) { return new Label { Text = text, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Theme.Ink, Margin = Padding.Empty }; }
 
         void Browse()
         {
