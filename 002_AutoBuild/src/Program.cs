@@ -10,11 +10,11 @@ namespace AutoBuild
         {
             // File.Create overwrites any existing boot.vfd in the working folder, so each build
             // starts blank.
-            using (FileStream fse = File.Create("boot.vfd"))
+            using (FileStream floppy = File.Create("boot.vfd"))
             {
                 // Empty using block: formatting happens in FormatFloppy; disposing flushes the
                 // file system before the file closes.
-                using (FatFileSystem fileSystem = FatFileSystem.FormatFloppy(fse, FloppyDiskType.HighDensity, "DestinyOS"))
+                using (FatFileSystem fileSystem = FatFileSystem.FormatFloppy(floppy, FloppyDiskType.HighDensity, "DestinyOS"))
                 {
                 }
             }
