@@ -283,11 +283,11 @@ namespace DiskClone {
             Summary();
         }
         void Summary() {
-            bool n = mode == 0 || mode == 2;
+            bool overwrite = mode == 0 || mode == 2;
             // Overwrite modes show a warning and name the target. File modes list the options the
             // job will use. Rescue mode is mentioned only for disk sources, matching the job's
             // Rescue flag.
-            summary.Text = n ? "POZOR: všechny oddíly a data na cílovém disku budou přepsány.\n" + (target.SelectedItem == null ? "Vyberte cílový disk." : target.SelectedItem.ToString()) :
+            summary.Text = overwrite ? "POZOR: všechny oddíly a data na cílovém disku budou přepsány.\n" + (target.SelectedItem == null ? "Vyberte cílový disk." : target.SelectedItem.ToString()) :
                 ((mode == 1 || mode == 3 ? "Výstup: " + (outputFormat.SelectedIndex == 1 ? "VHDX (512 B)" : "RAW IMG") + ". " : "") + "Zdroj se otevírá jen pro čtení.\nOvěření SHA-256: " + (options.Verify ? "zapnuto" : "vypnuto") + (options.Rescue && mode < 2 ? " · záchranný režim" : "") + " · sektor externího IMG: " + options.Sector + " B · buffer: " + options.BufferMiB + " MiB");
         }
         async Task RefreshDisks() {

@@ -41,7 +41,7 @@ public static class Operations {
     CopyEngine.BufferBytes(job.BufferMiB);
     DiskInfo source = null, dest = null;
     DiskSession srcSess = null, destSess = null;
-    bool started = false, rescue = true;
+    bool started = false, relocate = true;
     Stream input = null, output = null; var options = new CopyOptions();
     string temp = null, imgTemp = null; bool done = false;
     ImageMeta imgMeta = null;
@@ -75,8 +75,8 @@ public static class Operations {
       phase = "Kontrola rozložení zdroje";
       if (job.Mode != 1 && job.Mode != 5) {
         // A broken source GPT is tolerated only in rescue mode for a disk-to-disk clone. Clearing
-        // `rescue` then stops the backup GPT from being relocated on the target.
-        try { Gpt.Validate(input, size, sector); } catch (IOException e) { if (!(job.Rescue && source != null && !composite)) throw; rescue = false; if (progress != null) progress(0, 1, "Tabulka oddílů zdroje je poškozená (" + e.Message + "). Kopíruji beze změny; GPT se na cíli neupravuje."); }
+        // `relocate` then stops the backup GPT from being relocated on the target.
+        try { Gpt.Validate(input, size, sector); } catch (IOException e) { if (!(job.Rescue && source != null && !composite)) throw; relocate = false; if (progress != null) progress(0, 1, "Tabulka oddílů zdroje je poškozená (" + e.Message + "). Kopíruji beze změny; GPT se na cíli neupravuje."); }
         // Validation moved the stream, so it is rewound before copying.
         input.Position = 0; }
       if (composite) {
@@ -100,7 +100,7 @@ public static class Operations {
       var result = CopyEngine.Copy(input, output, size, sector, job.Verify && !file, cancel, progress, job.BufferMiB, options);
       // File targets are verified by re-reading the closed file, which is why both streams are
       // disposed first.
-      phase = "Kontrola a úprava cílové GPT"; bool relocated = false; if (job.Mode != 1 && job.Mode != 5) { cancel.ThrowIfCancellationRequested(); if (rescue) relocated = Gpt.Relocate(output, size, dest.Size, sector); CopyEngine.Commit(output); } phase = "Uzavření a dokončení obrazu"; output.Dispose(); output = null; input.Dispose(); input = null; if (file && job.Verify) { phase = "Ověřování zapsaného obrazu"; CopyEngine.VerifyFile(imgTemp, size, result.Hash, cancel, progress, job.BufferMiB); phase = "Uzavření a dokončení obrazu"; }
+      phase = "Kontrola a úprava cílové GPT"; bool relocated = false; if (job.Mode != 1 && job.Mode != 5) { cancel.ThrowIfCancellationRequested(); if (relocate) relocated = Gpt.Relocate(output, size, dest.Size, sector); CopyEngine.Commit(output); } phase = "Uzavření a dokončení obrazu"; output.Dispose(); output = null; input.Dispose(); input = null; if (file && job.Verify) { phase = "Ověřování zapsaného obrazu"; CopyEngine.VerifyFile(imgTemp, size, result.Hash, cancel, progress, job.BufferMiB); phase = "Uzavření a dokončení obrazu"; }
       // The VHDX is detached before it is renamed. Clearing `temp` stops `finally` from
       // dismounting or deleting it.
       if (composite) { WindowsStorage.Ps("Dismount", new { Path = temp }); File.Move(temp, job.Output); temp = null; }
