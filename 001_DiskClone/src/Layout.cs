@@ -258,7 +258,7 @@ public static class LayoutReader
         // TailReserve is the GPT entry array rounded up to whole sectors plus one sector for the
         // backup header. With 128 entries of 128 bytes and 512-byte sectors, that is (16384/512 +
         // 1) × 512 = 16896 bytes kept free at the end of the disk.
-        return new PartitionLayout{Capacity=length,Sector=sector,Style=gpt?"GPT":"MBR",DiskId=gpt?new Guid(h.Skip(56).Take(16).ToArray()).ToString():BitConverter.ToUInt32(mbr,440).ToString("X8"),TailReserve=gpt?checked(((unchecked((long)U32(h,80))*unchecked((long)U32(h,84))+sector-1L)/sector+1L)*sector):0L,Parts=list.OrderBy(p=>p.Offset).ToArray()};
+        return new PartitionLayout{Capacity=length,Sector=sector,Style=gpt?"GPT":"MBR",DiskId=gpt?new Guid(h.Skip(56).Take(16).ToArray()).ToString():BitConverter.ToUInt32(mbr,440).ToString("X8"),TailReserve=gpt?checked((((long)U32(h,80)*U32(h,84)+sector-1L)/sector+1L)*sector):0L,Parts=list.OrderBy(p=>p.Offset).ToArray()};
     }
     public static PartitionLayout Image(string path,int sector)
     {
